@@ -1,0 +1,103 @@
+using System;
+using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.CashlogyPlugin.Cashlogy;
+using Resto.Front.Api.CashlogyPlugin.Resources;
+
+namespace Resto.Front.Api.CashlogyPlugin.Helpers
+{
+    internal static class MenuButtonsHelper
+    {
+        private static (Guid Item1, IDisposable Item2)? DeactivateButton;
+        private static (Guid Item1, IDisposable Item2)? ActivateButton;
+        private static (Guid Item1, IDisposable Item2)? BackOfficeButton;
+        internal static void AddButtonsToPluginMenu(IUser user)
+        {
+            AddButtonsWithPermissions(user, CashlogyPlugin.IsActive);
+        }
+
+        private static void AddButtonsWithPermissions(IUser user, bool isActive)
+        {
+            // Users without the PS_ADM permission lose the Deactivate and BackOffice buttons. An
+            // existing Activate button is kept.
+            if (!PluginContext.Operations.CheckPermission(user, "PS_ADM"))
+            {
+                DeactivateAllButtons();
+                CashlogyPlugin.IsAdmin = false;
+            }
+            else if (isActive)
+            {
+                AddAdmButtons(user, isActive);
+                // Called on every active admin login, not only on the transition from inactive to
+                // active.
+                CashlogySender.Start();
+                CashlogyPlugin.IsAdmin = true;
+            }
+            else
+            {
+                // The HasValue guard stops a second Activate button being added when the plugin is
+                // already inactive.
+                if (!ActivateButton.HasValue && !isActive)
+                {
+                    DeactivateAllButtons();
+                    CashlogySender.Stop();
+                    // new Guid() is always the empty Guid, so Item1 does not tell buttons apart.
+                    ActivateButton = (new Guid(), PluginContext.Operations.AddButtonToPluginsMenu(
+                        Resources.Resource.ActivateText,
+                        x => ActivateDeactivate(user, true)));
+                }
+                CashlogyPlugin.IsAdmin = true;
+            }
+            // Non-admin users keep whatever activity state was passed in, which here is the
+            // current value.
+            CashlogyPlugin.IsActive = isActive;
+            PluginContext.Log.Info(CashlogyPlugin.IsActive
+                ? "Cashlogy has been activated" : "Cashlogy has been deactivated");
+        }
+
+        private static void ActivateDeactivate(IUser user, bool activate)
+        {
+            AddButtonsWithPermissions(user, activate);
+        }
+
+        /// <summary>
+        /// Each button is added only when it is absent, so repeated calls do not create duplicates.
+        /// With activate true, the Activate button is removed.
+        /// </summary>
+        private static void AddAdmButtons(IUser user, bool activate)
+        {
+            if (!DeactivateButton.HasValue & activate)
+            {
+                DeactivateButton = (new Guid(), PluginContext.Operations.AddButtonToPluginsMenu(
+                    Resources.Resource.DeactivateText,
+                    x => ActivateDeactivate(user, false)));
+            }
+
+            if (!BackOfficeButton.HasValue & activate)
+            {
+                BackOfficeButton = (new Guid(), PluginContext.Operations.AddButtonToPluginsMenu(
+                    Resource.CashlogyBackOffice,
+                    x => CashlogySender.BackOffice()));
+            }
+
+            if (!ActivateButton.HasValue && !activate)
+            {
+                ActivateButton = (new Guid(), PluginContext.Operations.AddButtonToPluginsMenu(
+                    Resource.ActivateText,
+                    x =>ActivateDeactivate(user, true)));
+            }
+            else
+            {
+                ActivateButton?.Item2.Dispose();
+                ActivateButton = null;
+            }
+        }
+
+        private static void DeactivateAllButtons()
+        {
+            DeactivateButton?.Item2.Dispose();
+            DeactivateButton = null;
+            BackOfficeButton?.Item2.Dispose();
+            BackOfficeButton = null;
+        }
+    }
+}
