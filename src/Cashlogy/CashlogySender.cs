@@ -209,7 +209,7 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
                                     $"{Environment.NewLine}" +
                                     $"{Resource.InsertedAmountText} = {responseParametrs[2].FromPenniStringToDecimal()}{Environment.NewLine}" +
                                     $"{Resource.DispensedAmountText} = {responseParametrs[3].FromPenniStringToDecimal()}{Environment.NewLine}" +
-                                    $"{Resource.NotDispensedAmountText} = {responseParametrs[2].FromPenniStringToDecimal() - responseParametrs[3].FromPenniStringToDecimal()}");
+                                    $"{Resource.NotDispensedAmountText} = {responseParametrs[2].FromPenniStringToDecimal() - chequeSum - responseParametrs[3].FromPenniStringToDecimal()}");
                             }
                         }
                         break;
