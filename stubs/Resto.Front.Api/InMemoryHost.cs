@@ -30,7 +30,7 @@ namespace FrontHost
         public List<(string Caption, Action<IViewManager> Callback)> MenuButtons { get; } = new List<(string, Action<IViewManager>)>();
         public Dictionary<IUser, HashSet<string>> Permissions { get; } = new Dictionary<IUser, HashSet<string>>();
         public Dictionary<ICashRegisterInfo, int> CafeSessionNumbers { get; } = new Dictionary<ICashRegisterInfo, int>();
-        public IReceiptPrinter ReceiptPrinter { get; set; } = new ReceiptPrinter("Receipt printer");
+        public IReceiptPrinter ReceiptPrinter { get; } = new ReceiptPrinter("Receipt printer");
         public List<XElement> PrintedDocuments { get; } = new List<XElement>();
         public List<string> NotificationMessages { get; } = new List<string>();
         public List<string> ErrorMessages { get; } = new List<string>();
