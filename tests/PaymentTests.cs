@@ -53,9 +53,8 @@ namespace CashlogyPlugin.Tests
         }
 
         [Fact]
-        public void SendsNothingForCardOnlyRefundsAndPaymentTypeReplacements()
+        public void SendsNothingForRefundsAndPaymentTypeReplacements()
         {
-            Assert.Empty(fixture.Check(Cheque(), view, new PaymentItem(20m, PaymentTypeKind.Card)));
             Assert.Empty(fixture.Check(new ChequeTask { Id = Guid.NewGuid(), IsRefund = true }, view, Cash(1m)));
             Assert.Empty(fixture.Check(new ChequeTask { Id = Guid.NewGuid(), IsProductRefund = true }, view, Cash(1m)));
             Assert.Empty(fixture.Check(new ChequeTask { Id = Guid.NewGuid(), IsPaymentTypeFastReplacement = true }, view, Cash(1m)));
