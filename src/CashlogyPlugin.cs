@@ -64,13 +64,13 @@ using System;
 
         private void ReinitializeCultureSubscribe(System.Globalization.CultureInfo culture = null, System.Globalization.CultureInfo uiCulture = null)
         {
-            // When called with no arguments, the host terminal's cultures are used. A notification
-            // that supplies only one culture sets the other to null.
-            if (culture == null && uiCulture == null)
+            // When called with no arguments, the host terminal's cultures are used. A culture that
+            // a notification leaves out is taken from the terminal too.
+            if (culture == null || uiCulture == null)
             {
                 IHostTerminalSettings hostTerminalSettings = PluginContext.Operations.GetHostTerminalSettings();
-                culture = hostTerminalSettings.Culture;
-                uiCulture = hostTerminalSettings.UICulture;
+                culture = culture ?? hostTerminalSettings.Culture;
+                uiCulture = uiCulture ?? hostTerminalSettings.UICulture;
             }
 
             System.Globalization.CultureInfo.CurrentCulture = culture;

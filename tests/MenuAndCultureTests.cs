@@ -56,7 +56,8 @@ namespace CashlogyPlugin.Tests
         [Fact]
         public void DeactivateAndActivateFromTheMenu()
         {
-            fixture.Host.ChangeCurrentUser(Admin("switching admin"));
+            var admin = Admin("switching admin");
+            fixture.Host.ChangeCurrentUser(admin);
             var sent = fixture.Machine.Commands.Count;
 
             fixture.Host.PressMenuButton(Resource.DeactivateText, view);
@@ -64,6 +65,9 @@ namespace CashlogyPlugin.Tests
             Assert.Null(CashlogySender.Sender);
             Assert.Equal(new[] { Resource.ActivateText }, Menu);
             Assert.Empty(CashCheque());
+            fixture.Host.ChangeCurrentUser(new User("switching cashier"));
+            Assert.Empty(Menu);
+            fixture.Host.ChangeCurrentUser(admin);
 
             fixture.Host.PressMenuButton(Resource.ActivateText, view);
             Assert.Equal("#I#", fixture.Machine.Commands.Last());
@@ -77,9 +81,11 @@ namespace CashlogyPlugin.Tests
             fixture.Host.ChangeCurrentUser(Admin("back office admin"));
             fixture.Machine.Cash = 2500;
 
+            fixture.Machine.SplitNextReply();
+            var sent = fixture.Machine.Commands.Count;
             fixture.Host.PressMenuButton(Resource.CashlogyBackOffice, view);
 
-            Assert.StartsWith("#G#", fixture.Machine.Commands.Last());
+            Assert.StartsWith("#G#", fixture.Machine.Commands.Skip(sent).Single());
             Assert.Contains(fixture.Host.LogLines, line => line.Contains($"before entering the back office screen = {25m}"));
         }
 
@@ -93,6 +99,9 @@ namespace CashlogyPlugin.Tests
 
             fixture.Host.ChangeCulture(new CultureInfo("it-IT"), new CultureInfo("en-GB"));
             AssertCultures("it-IT", "en-GB");
+
+            fixture.Host.ChangeCulture(new CultureInfo("es-ES"), null);
+            AssertCultures("es-ES", "fr-FR");
         }
 
         private static void AssertCultures(string culture, string uiCulture)

@@ -35,6 +35,9 @@ namespace CashlogyPlugin.Tests
             Assert.Equal(new[] { $"#C#{cheque.Id}#7#1250#0#0#0#0#1#0#0#0#" }, sent);
             Assert.Equal(new[] { Resource.ChargingInProgressString }, view.ProgressMessages);
             Assert.Empty(view.Popups);
+
+            fixture.Machine.SplitNextReply();
+            Assert.Single(fixture.Check(Cheque(), view, Cash(4m)));
         }
 
         [Fact]
@@ -50,6 +53,7 @@ namespace CashlogyPlugin.Tests
             express.CashPayment = 3m;
             express.CashPayments.Add(new ChequeCashPayment { Sum = 3m });
             Assert.EndsWith("#7#300#0#0#0#0#1#0#0#0#", fixture.Check(express, view).Single());
+            Assert.Empty(fixture.Check(express, view));
         }
 
         [Fact]

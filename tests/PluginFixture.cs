@@ -21,6 +21,7 @@ namespace CashlogyPlugin.Tests
         {
             Settings.Default["IPAddress"] = "127.0.0.1";
             Settings.Default["Port"] = Machine.Port;
+            Settings.Default["ReconnectTimeout"] = 1;
             Host.CafeSessionNumbers[Register] = 7;
             // The host's start; the first use of CashlogySender connects to the machine.
             Plugin = new Resto.Front.Api.CashlogyPlugin.CashlogyPlugin();

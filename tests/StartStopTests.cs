@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net.Sockets;
 using Resto.Front.Api.CashlogyPlugin;
 using Resto.Front.Api.CashlogyPlugin.Cashlogy;
 using Resto.Front.Api.CashlogyPlugin.Resources;
@@ -44,6 +45,26 @@ namespace CashlogyPlugin.Tests
             Assert.True(CashlogySender.Sender.Connected);
             Assert.IsType<CashlogyProcessor>(fixture.Host.ChequeTaskProcessor);
             Assert.All(fixture.Host.NotificationsSubscribed, Assert.True);
+        }
+
+        [Fact]
+        public void StartTriesAgainWhileTheMachineIsBusyAndFailsCleanlyWhileItIsOff()
+        {
+            CashlogySender.Stop();
+            fixture.Machine.BusyAtNextInit();
+            var sent = fixture.Machine.Commands.Count;
+            CashlogySender.Start();
+            Assert.Equal(new[] { "#I#", "#I#" }, fixture.Machine.Commands.Skip(sent));
+            Assert.Equal(Resource.ConnectionSuccessfullyText, fixture.Host.NotificationMessages.Last());
+
+            CashlogySender.Stop();
+            fixture.Machine.Dispose();
+            Assert.Throws<SocketException>(CashlogySender.Start);
+            Assert.Null(CashlogySender.Sender);
+
+            fixture.Machine.SwitchOn();
+            CashlogySender.Start();
+            Assert.True(CashlogySender.Sender.Connected);
         }
 
         [Fact]

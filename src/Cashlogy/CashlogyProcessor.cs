@@ -43,6 +43,10 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
             /// is cancelled; after a successful charge the items stay here.
             /// </summary>
             public static List<IPaymentItem> OldPayments { get; set; } = new List<IPaymentItem>();
+            /// <summary>
+            /// The last cheque the machine charged, so that a retry of it is not charged again.
+            /// </summary>
+            public static Guid? ChargedChequeId { get; set; }
         }
 
         /// <summary>
@@ -106,6 +110,7 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
                 // Blocks until the machine answers with a final status. A cancel or error comes
                 // back as an exception that is handled below.
                 CashlogySender.ProcessPayment(chequeTask.Id.Value, sumToProcess, PluginHelpers.GetTillNum(device) , viewManager);
+                StateModel.ChargedChequeId = chequeTask.Id;
 
                 PluginContext.Log.Info($"{System.Reflection.MethodBase.GetCurrentMethod().Name} end");
                 return new BeforeDoCheckActionResult();
@@ -150,7 +155,7 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
             StateModel.OldPayments.AddRange(diff);
 
             //костыль для экспресс-схемы
-            if (sumToProcess == 0 && chequeTask.CashPayment > 0 && chequeTask.CashPayments.Count > 0)
+            if (sumToProcess == 0 && chequeTask.CashPayment > 0 && chequeTask.CashPayments.Count > 0 && chequeTask.Id != StateModel.ChargedChequeId)
             {
                 sumToProcess = chequeTask.CashPayments.Sum(i => i.Sum);
             }

@@ -81,13 +81,15 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
                     message += $"#{coin_acceptor_mode}#{coin_low_level_limit}#{mode}#{notes_stacker}#{state}#";
 
                     bool IsServiceMessageReceived = false;
-                    // Replies that are not final, meaning ValidateChargeResponse returned false (a
-                    // short reply or an unknown status), cause the same charge command to be sent
-                    // again.
+                    // The charge command is sent once. A short reply, for which ValidateChargeResponse
+                    // returns false, is the start of one still arriving: later passes send nothing
+                    // and add the rest. An empty read leaves the reply empty.
+                    string response = "";
                     while (!IsServiceMessageReceived)
                     {
                         vm.ChangeProgressBarMessage(Resource.ChargingInProgressString);
-                        string response = SendMessage(message);
+                        string part = SendMessage(response.Length == 0 ? message : "");
+                        response = part.Length == 0 ? part : response + part;
                         IsServiceMessageReceived = ValidateChargeResponse(sumToProcess, response, vm);
                     }
                 }
@@ -105,8 +107,8 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
         /// <param name="messageReceivedText">текст ответа</param>
         private static bool ValidateChargeResponse(decimal chequeSum, string messageReceivedText, IViewManager vm)
         {
-            // True means the payment is settled and processing can continue. False makes the
-            // caller resend. Cancel and connection errors throw instead.
+            // True means the payment is settled and processing can continue. False, for a short
+            // reply, makes the caller read on. Cancel, errors and unknown statuses throw instead.
             bool result = false;
 
             if (string.IsNullOrEmpty(messageReceivedText))
@@ -212,6 +214,8 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
                                     $"{Resource.NotDispensedAmountText} = {responseParametrs[2].FromPenniStringToDecimal() - chequeSum - responseParametrs[3].FromPenniStringToDecimal()}");
                             }
                         }
+                        else
+                            throw new PaymentActionFailedException($"{Resource.PaymentStatus} = {responseParametrs[1]}", false);
                         break;
                 }
             }
@@ -238,9 +242,11 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
                         string message = "#G#1#1#1#1#1#1#1#1#1#1#1#1#1#1#1#";
 
                         bool IsServiceMessageReceived = false;
+                        string response = "";
                         while (!IsServiceMessageReceived)
                         {
-                            string response = SendMessage(message);
+                            string part = SendMessage(response.Length == 0 ? message : "");
+                            response = part.Length == 0 ? part : response + part;
 
                             if (string.IsNullOrEmpty(response))
                             {
@@ -250,8 +256,8 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
 
                             string[] responseParametrs = response.Split('#');
 
-                            // At least 9 fields are required, since index 7 is read. Shorter
-                            // replies cause the request to be sent again.
+                            // At least 9 fields are required, since index 7 is read. A shorter
+                            // reply is the start of one still arriving, and the rest is read.
                             if (responseParametrs.Length > 8)
                             {
                                 PluginContext.Log.Info(
@@ -306,7 +312,9 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
                     {
                         while (true)
                         {
-                            Sender.Connect(ipEndPoint);
+                            // After a refused init the socket is still connected; only the init is sent again.
+                            if (!Sender.Connected)
+                                Sender.Connect(ipEndPoint);
 
                             PluginContext.Log.Info($"Socket connected to -> {Sender.RemoteEndPoint}");
                             string response = SendMessage("#I#");
@@ -376,7 +384,7 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
 
         /// <summary>
         /// Sends E until the machine acknowledges with status 0, then releases the socket. Errors
-        /// are logged only, so Stop never throws.
+        /// are logged and the socket is released too, so Stop never throws.
         /// </summary>
         private static void StopSocket()
         {
@@ -401,26 +409,28 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
             catch (Exception e)
             {
                 PluginContext.Log.Error($"Unexpected exception : {e}");
+                DisposeSender();
             }
 
         }
 
         /// <summary>
-        /// Order matters: shutdown first, then close and dispose, then null so that the next Start
-        /// creates a fresh socket.
+        /// Order matters: shutdown first (a socket that never connected has nothing to shut down),
+        /// then close and dispose, then null so that the next Start creates a fresh socket.
         /// </summary>
         private static void DisposeSender()
         {
-            Sender?.Shutdown(SocketShutdown.Both);
+            if (Sender != null && Sender.Connected)
+                Sender.Shutdown(SocketShutdown.Both);
             Sender?.Close();
             Sender?.Dispose();
             Sender = null;
         }
 
         /// <summary>
-        /// One send and one receive. Replies are capped at 1024 bytes and whatever a single Receive
-        /// returns is taken as the whole reply. A zero-byte read, for example when the peer closes,
-        /// gives an empty string.
+        /// One send and one receive; an empty text sends nothing and only receives. Replies are capped
+        /// at 1024 bytes and whatever a single Receive returns is returned. A zero-byte read, for
+        /// example when the peer closes, gives an empty string.
         /// </summary>
         private static string SendMessage(string messageSendText)
         {

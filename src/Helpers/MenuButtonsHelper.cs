@@ -17,11 +17,13 @@ namespace Resto.Front.Api.CashlogyPlugin.Helpers
 
         private static void AddButtonsWithPermissions(IUser user, bool isActive)
         {
-            // Users without the PS_ADM permission lose the Deactivate and BackOffice buttons. An
-            // existing Activate button is kept.
+            // Users without the PS_ADM permission lose every button, Activate included, since its
+            // click would act for the admin who was logged in when it was added.
             if (!PluginContext.Operations.CheckPermission(user, "PS_ADM"))
             {
                 DeactivateAllButtons();
+                ActivateButton?.Item2.Dispose();
+                ActivateButton = null;
                 CashlogyPlugin.IsAdmin = false;
             }
             else if (isActive)

@@ -15,20 +15,31 @@ namespace CashMachineStandIn
     {
         private enum Customer { Pays, Cancels, Fault }
 
-        private readonly TcpListener listener;
+        private TcpListener listener;
         private readonly List<string> commands = new List<string>();
         private (Customer Does, int Inserted, int Manual)? nextCustomer;
         private int notPaidOut;
+        private bool busyAtNextInit;
+        private bool splitNextReply;
 
         /// <param name="port">The port to listen on; 0 takes a free one.</param>
         public CashMachine(int port)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            Port = port;
+            SwitchOn();
         }
 
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+        /// <summary>Listens, as at the start and again after Dispose switched the machine off.</summary>
+        public void SwitchOn()
+        {
+            listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var current = listener;
+            new Thread(() => Serve(current)) { IsBackground = true }.Start();
+        }
+
+        public int Port { get; private set; }
 
         /// <summary>Pennies the machine holds to pay change from.</summary>
         public int Cash { get; set; }
@@ -52,9 +63,15 @@ namespace CashMachineStandIn
         /// <summary>The next charge fails in the machine before any money moves.</summary>
         public void FaultAtNextCharge() => nextCustomer = (Customer.Fault, 0, 0);
 
+        /// <summary>The next session start is refused while the machine is busy.</summary>
+        public void BusyAtNextInit() => busyAtNextInit = true;
+
+        /// <summary>The next reply reaches the plug-in in two parts, the second a moment later.</summary>
+        public void SplitNextReply() => splitNextReply = true;
+
         public void Dispose() => listener.Stop();
 
-        private void Serve()
+        private void Serve(TcpListener listener)
         {
             var buffer = new byte[1024];
             while (true)
@@ -78,7 +95,15 @@ namespace CashMachineStandIn
                         {
                             var command = Encoding.ASCII.GetString(buffer, 0, count);
                             lock (commands) commands.Add(command);
-                            client.Send(Encoding.ASCII.GetBytes(Answer(command.Split('#'))));
+                            var answer = Answer(command.Split('#'));
+                            if (splitNextReply)
+                            {
+                                splitNextReply = false;
+                                client.Send(Encoding.ASCII.GetBytes(answer.Substring(0, answer.Length / 2)));
+                                Thread.Sleep(200);
+                                answer = answer.Substring(answer.Length / 2);
+                            }
+                            client.Send(Encoding.ASCII.GetBytes(answer));
                         }
                     }
                     catch (SocketException)
@@ -93,6 +118,9 @@ namespace CashMachineStandIn
         {
             switch (fields[1])
             {
+                case "I" when busyAtNextInit:
+                    busyAtNextInit = false;
+                    return "#ER:BUSY#";
                 case "I":
                 case "E":
                     return "#0#";
