@@ -7,9 +7,9 @@ namespace Resto.Front.Api.CashlogyPlugin.Helpers
 {
     internal static class MenuButtonsHelper
     {
-        private static (Guid Item1, IDisposable Item2)? DeactivateButton;
-        private static (Guid Item1, IDisposable Item2)? ActivateButton;
-        private static (Guid Item1, IDisposable Item2)? BackOfficeButton;
+        private static (Guid Id, IDisposable Button)? DeactivateButton;
+        private static (Guid Id, IDisposable Button)? ActivateButton;
+        private static (Guid Id, IDisposable Button)? BackOfficeButton;
         internal static void AddButtonsToPluginMenu(IUser user)
         {
             AddButtonsWithPermissions(user, CashlogyPlugin.IsActive);
@@ -22,7 +22,7 @@ namespace Resto.Front.Api.CashlogyPlugin.Helpers
             if (!PluginContext.Operations.CheckPermission(user, "PS_ADM"))
             {
                 DeactivateAllButtons();
-                ActivateButton?.Item2.Dispose();
+                ActivateButton?.Button.Dispose();
                 ActivateButton = null;
                 CashlogyPlugin.IsAdmin = false;
             }
@@ -42,7 +42,7 @@ namespace Resto.Front.Api.CashlogyPlugin.Helpers
                 {
                     DeactivateAllButtons();
                     CashlogySender.Stop();
-                    // new Guid() is always the empty Guid, so Item1 does not tell buttons apart.
+                    // new Guid() is always the empty Guid, so Id does not tell buttons apart.
                     ActivateButton = (new Guid(), PluginContext.Operations.AddButtonToPluginsMenu(
                         Resources.Resource.ActivateText,
                         x => ActivateDeactivate(user, true)));
@@ -89,16 +89,16 @@ namespace Resto.Front.Api.CashlogyPlugin.Helpers
             }
             else
             {
-                ActivateButton?.Item2.Dispose();
+                ActivateButton?.Button.Dispose();
                 ActivateButton = null;
             }
         }
 
         private static void DeactivateAllButtons()
         {
-            DeactivateButton?.Item2.Dispose();
+            DeactivateButton?.Button.Dispose();
             DeactivateButton = null;
-            BackOfficeButton?.Item2.Dispose();
+            BackOfficeButton?.Button.Dispose();
             BackOfficeButton = null;
         }
     }
