@@ -7,20 +7,19 @@ namespace Resto.Front.Api.CashmaticPaymentPlugin.Helpers
 {
 	internal class PrintHelper
 	{
-		public static void PrintCashlogySuccess(decimal chequeSum, string[] strings)
+		public static void PrintCashlogySuccess(decimal chequeSum, string[] responseParameters)
 		{
 			var empty = new XElement("np");
 			var doc = new XElement("doc");
 			var printer = PluginContext.Operations.TryGetReceiptChequePrinter();
-			var inserted = chequeSum;
-			// strings must hold at least four entries, with index 2 the amount paid and index 3
-			// the amount dispensed, both in pennies.
-			var amount = strings[2].FromPenniStringToDecimal();
-			var change = amount - inserted;
-			var dispensed = strings[3].FromPenniStringToDecimal();
+			// responseParameters must hold at least four entries, with index 2 the amount paid
+			// and index 3 the amount dispensed, both in pennies.
+			var amount = responseParameters[2].FromPenniStringToDecimal();
+			var change = amount - chequeSum;
+			var dispensed = responseParameters[3].FromPenniStringToDecimal();
 			// Change still owed after dispensing. With a total of 10.00, 15.00 paid and 4.00
 			// dispensed, this is 1.00.
-			var notDispensed = amount- inserted - dispensed;
+			var notDispensed = amount- chequeSum - dispensed;
 			if (printer == null)
 			{
 				PluginContext.Log.Warn("Printer not found");
@@ -38,7 +37,7 @@ namespace Resto.Front.Api.CashmaticPaymentPlugin.Helpers
 			doc.Add(new XElement("pair", new XAttribute("left", "Data/Ora: "),
 				new XAttribute("right", DateTime.Now.ToString("dd.MM.yyyy HH:mm"))));
 			doc.Add(new XElement("line", new XAttribute("symbols", "*")));
-			doc.Add(new XElement("pair", new XAttribute("left", "Totale:"), new XAttribute("right", inserted.ToString("F2"))));
+			doc.Add(new XElement("pair", new XAttribute("left", "Totale:"), new XAttribute("right", chequeSum.ToString("F2"))));
 			doc.Add(new XElement("pair", new XAttribute("left", "Pagato:"), new XAttribute("right", amount.ToString("F2"))));
 			doc.Add(new XElement("pair", new XAttribute("left", "Resto:"), new XAttribute("right", change.ToString("F2"))));
 			doc.Add(new XElement("pair", new XAttribute("left", "Erogato:"), new XAttribute("right", dispensed.ToString("F2"))));
