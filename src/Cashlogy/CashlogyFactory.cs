@@ -14,7 +14,7 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
             {
                 CheckSettings();
                 // The instance is not kept; only the constructor's side effects matter.
-                var cashlogy = new CashlogySender();
+                new CashlogySender();
                 PluginContext.Log.Info(MethodBase.GetCurrentMethod().Name + " was successful");
             }
             catch (Exception ex)
