@@ -28,8 +28,8 @@ using System;
                 CashlogyFactory.CreateInstance();
                 _subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new CashlogyProcessor()));
                 _subscriptions.Push(PluginContext.Notifications.PaymentScreenUpdated.Subscribe(CashlogyProcessor.PaymentScreenUpdated));
-                _subscriptions.Push(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc =>
-                    ReinitializeCultureSubscribe(xc.Item1, xc.Item2)));
+                _subscriptions.Push(PluginContext.Notifications.CurrentCultureChanged.Subscribe(cultures =>
+                    ReinitializeCultureSubscribe(cultures.Item1, cultures.Item2)));
 
                 // Null users are filtered out and repeats of the same user are skipped, so the
                 // menu is rebuilt only on a real user change.

@@ -53,9 +53,9 @@ namespace Resto.Front.Api.CashlogyPlugin.Cashlogy
         /// Subscription target for payment screen updates. It must run before BeforeDoCheckAction,
         /// otherwise the cash difference is computed from a stale list.
         /// </summary>
-        public static void PaymentScreenUpdated((IPaymentScreenUpdatedContext PaymentScreenContext, IViewManager ViewManager) xs)
+        public static void PaymentScreenUpdated((IPaymentScreenUpdatedContext PaymentScreenContext, IViewManager ViewManager) screenUpdate)
         {
-            StateModel.Payments = xs.PaymentScreenContext.Payments.ToList();
+            StateModel.Payments = screenUpdate.PaymentScreenContext.Payments.ToList();
         }
 
         #region IChequeTaskProcessor
